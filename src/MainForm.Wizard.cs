@@ -198,7 +198,8 @@ public sealed partial class MainForm
     string[] columns = { "分卷文件", "状态", "已下载 / 总大小", "速度 / 剩余" };
     float[] weights = { 177, 120, 177, 118 };
     for (int i = 0; i < 4; i++) files.Columns.Add(new DataGridViewTextBoxColumn { Name = "PartColumn" + i, HeaderText = columns[i], FillWeight = weights[i], SortMode = DataGridViewColumnSortMode.NotSortable });
-    files.Columns.Add(new DataGridViewLinkColumn { Name = "DownloadLink", HeaderText = "下载入口", FillWeight = 141, MinimumWidth = 125, LinkColor = Palette.Deep, VisitedLinkColor = Palette.Deep, ActiveLinkColor = Color.FromArgb(94,122,52), TrackVisitedState = false, LinkBehavior = LinkBehavior.HoverUnderline, SortMode = DataGridViewColumnSortMode.NotSortable });
+    DataGridViewLinkColumn link = new DataGridViewLinkColumn { Name = "DownloadLink", HeaderText = "下载入口", FillWeight = 141, MinimumWidth = 125, SortMode = DataGridViewColumnSortMode.NotSortable };
+    files.Columns.Add(link); link.TrackVisitedState = false; link.LinkBehavior = LinkBehavior.HoverUnderline; link.LinkColor = Palette.Deep; link.VisitedLinkColor = Palette.Deep; link.ActiveLinkColor = Color.FromArgb(94,122,52);
     // Eight fixed rows are created here. RefreshDownloads assumes that exactly these rows exist.
     for (int i = 1; i <= 8; i++) files.Rows.Add(PackageRules.PartName(i), "等待下载", "—", "—", "MediaFire");
     files.CellContentClick += OnDataGridViewCellContentClick;
