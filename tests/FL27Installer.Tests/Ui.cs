@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -31,12 +32,29 @@ namespace FL27Installer.Tests
 
         public static void Run(string data, Action<Ui> body, string testUrl = null) { Run(() => new MainForm(false, testUrl, data), data, body); }
 
+        // Mono binds WinForms' synchronization context to the first thread that uses it, so every
+        // window test runs on this one UI thread.
+        static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        static readonly Thread thread = StartThread();
+
+        static Thread StartThread()
+        {
+            Thread ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action action in work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return ui;
+        }
+
         public static void Run(Func<MainForm> create, string data, Action<Ui> body)
         {
             ExceptionDispatchInfo failure = null;
-            Thread thread = new Thread(() =>
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            work.Add(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 Ui ui = new Ui { Data = data };
                 using (System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 })
                 {
@@ -55,10 +73,9 @@ namespace FL27Installer.Tests
                     catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
                     if (ui.Form != null && !ui.Form.IsDisposed) { ui.Form.Close(); ui.Form.Dispose(); }
                 }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(4)), "the window test did not end");
+                done.Set();
+            });
+            Assert.True(done.Wait(TimeSpan.FromMinutes(4)), "the window test did not end");
             if (failure != null) failure.Throw();
         }
 
