@@ -17,8 +17,8 @@ namespace FL27Installer.Tests
         static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
         readonly string downloads = Ui.NewFolder("dl"), target = Path.Combine(Ui.NewFolder("games"), "FL27");
 
-        // Mono finds explorer.exe on PATH, as Windows does.
-        static InstallTests() { Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
+        // Mono finds explorer.exe in the current folder, as the README's start command has it.
+        static InstallTests() { Environment.CurrentDirectory = bin; }
 
         static KeyValuePair<string, byte[]> File(string name, byte[] data) { return new KeyValuePair<string, byte[]>(name, data); }
 
