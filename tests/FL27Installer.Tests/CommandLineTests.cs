@@ -58,6 +58,15 @@ namespace FL27Installer.Tests
                 }
                 finally { process.Kill(); }
             }
+            // A fixed-version runtime beside the exe skips the check, so the window opens at once.
+            string runtime = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Microsoft.WebView2.FixedVersionRuntime.test")).FullName;
+            File.WriteAllText(Path.Combine(runtime, "msedgewebview2.exe"), "");
+            File.Delete(log);
+            using (Process process = Start("--test-data=" + data, Path.Combine(data, "no-runtime")))
+            {
+                try { Assert.True(SpinWait.SpinUntil(() => File.Exists(log), 7000), "the runtime beside the exe was not used"); }
+                finally { process.Kill(); Directory.Delete(runtime, true); }
+            }
         }
     }
 }
