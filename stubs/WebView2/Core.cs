@@ -158,14 +158,16 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Start(string path) { Task.Run(() => CopyAsync(path)); }
 
+        // Like the runtime, the body goes to a .crdownload file that gets the final name only once it is complete.
         private async Task CopyAsync(string path)
         {
+            string partial = path + ".crdownload";
             bool created = false, ok = false;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 using (Stream body = response.GetResponseStream())
-                using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 81920, true))
+                using (FileStream file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.Read, 81920, true))
                 {
                     created = true;
                     byte[] buffer = new byte[81920];
@@ -190,11 +192,12 @@ namespace Microsoft.Web.WebView2.Core
             lock (sync)
             {
                 ok &= !canceled;
+                if (ok) try { File.Move(partial, path); } catch (Exception) { ok = false; }
                 // Cancel() has already announced its own state.
                 if (!canceled) SetState(ok ? CoreWebView2DownloadState.Completed : CoreWebView2DownloadState.Interrupted, false);
             }
             // A file that can never be finished is removed.
-            if (!ok && created) try { File.Delete(path); } catch (Exception) { }
+            if (!ok && created) try { File.Delete(partial); } catch (Exception) { }
         }
     }
 
@@ -277,7 +280,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 if (uri.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase))
                 {
-                    post(() => ShowPage(id, step, uri, ""));
+                    post(() => ShowPage(id, step, uri, "", true));
                     return;
                 }
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
@@ -291,7 +294,7 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 catch (WebException error) when (error.Response is HttpWebResponse errorPage)
                 {
-                    response = errorPage; // An HTTP error status still delivers a page.
+                    response = errorPage; // An HTTP error status still delivers a page, but the navigation fails.
                 }
                 string disposition = response.Headers["Content-Disposition"] ?? "", type = response.ContentType ?? "";
                 if (Regex.IsMatch(type, @"^\s*text/html", Loose) && !Regex.IsMatch(disposition, @"^\s*attachment", Loose))
@@ -300,9 +303,10 @@ namespace Microsoft.Web.WebView2.Core
                     Encoding encoding = Encoding.UTF8;
                     try { if (charset.Success) encoding = Encoding.GetEncoding(charset.Groups[1].Value); } catch (ArgumentException) { }
                     string html, source = response.ResponseUri.AbsoluteUri;
+                    bool success = (int)response.StatusCode < 400;
                     using (StreamReader reader = new StreamReader(response.GetResponseStream(), encoding))
                         html = await reader.ReadToEndAsync().ConfigureAwait(false);
-                    post(() => ShowPage(id, step, source, html));
+                    post(() => ShowPage(id, step, source, html, success));
                 }
                 else
                 {
@@ -332,7 +336,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success, WebErrorStatus = status });
         }
 
-        private void ShowPage(int id, Step step, string source, string html)
+        private void ShowPage(int id, Step step, string source, string html, bool success)
         {
             if (Superseded(id))
             {
@@ -367,7 +371,7 @@ namespace Microsoft.Web.WebView2.Core
             show(title, links);
             if (sourceChanged) SourceChanged?.Invoke(this, new CoreWebView2SourceChangedEventArgs());
             if (titleChanged) DocumentTitleChanged?.Invoke(this, null);
-            Completed(CoreWebView2WebErrorStatus.Unknown, true);
+            Completed(CoreWebView2WebErrorStatus.Unknown, success);
         }
 
         private static string Attribute(string attributes, string name)

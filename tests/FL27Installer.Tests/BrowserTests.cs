@@ -51,7 +51,8 @@ namespace FL27Installer.Tests
                 {
                     byte[] page = Encoding.UTF8.GetBytes("<html><head><title>FL27 test page</title></head><body>"
                         + "<a href=\"files/SPFL27.part01.rar\">part 1</a><a href=\"slow/SPFL27.part02.rar\">part 2</a><a href=\"files/readme.zip\">readme</a>"
-                        + "<a href=\"steam://run/1\">steam</a><a href=\"/page.html\" target=\"_blank\">pop-up</a><a href=\"http://127.0.0.1:1/\">closed</a></body></html>");
+                        + "<a href=\"steam://run/1\">steam</a><a href=\"/page.html\" target=\"_blank\">pop-up</a><a href=\"http://127.0.0.1:1/\">closed</a><a href=\"/missing.html\">missing</a></body></html>");
+                    response.StatusCode = path == "/missing.html" ? 404 : 200;
                     response.ContentType = "text/html; charset=utf-8";
                     response.OutputStream.Write(page, 0, page.Length);
                     return;
@@ -94,6 +95,8 @@ namespace FL27Installer.Tests
                 ui.Until(() => ui.Log.Contains(I18n.T("网页请求打开非网页地址，已留在安装助手内。")));
                 Follow(ui, "closed");
                 ui.Until(() => ui.Log.Contains(I18n.T("网页加载失败：")));
+                Follow(ui, "missing");
+                ui.Until(() => ui.Log.Contains(I18n.T("网页加载失败：") + "Unknown"));
                 Follow(ui, "pop-up");
                 ui.Until(() => ui.All<TabPage>().Count(t => t.Text == "FL27 test page") == 2);
                 ui.Click(ui.Button("关闭当前页"));
@@ -139,8 +142,9 @@ namespace FL27Installer.Tests
                 ui.Answer = DialogResult.Yes;
                 ui.Form.Close();
                 ui.Until(() => !ui.Form.Visible);
+                // The cut-off part never stands under its final name.
+                Assert.False(File.Exists(Path.Combine(downloads, "SPFL27.part02.rar")));
                 slow.Set();
-                ui.Until(() => !File.Exists(Path.Combine(downloads, "SPFL27.part02.rar")));
             });
         }
     }
