@@ -12,7 +12,7 @@ namespace FL27Installer.Tests
     public class RulesTests : IDisposable
     {
         static readonly string languages = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "languages");
-        readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fl27-rules-" + Guid.NewGuid().ToString("N"))).FullName;
+        readonly string root = Ui.NewFolder("rules");
 
         public RulesTests() { I18n.Initialize(languages); }
 
