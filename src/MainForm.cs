@@ -811,7 +811,7 @@ public sealed partial class MainForm : Form
         help.Text = I18n.T("游戏目录：{0}\n启动文件：{1}\n原始分卷与临时解压文件已保留，确认成功后可自行清理。", target, Path.GetFileName(installedLauncher));
         OpenFolder(target);
       }
-      else if (exitCode == 0)
+      else if (exitCode == 0 || exitCode == 3010)
         SetPhase(I18n.T("原版安装器已退出。未在所选目录找到启动文件，请检查向导实际安装位置。临时文件已保留。"));
       else throw new InvalidOperationException(I18n.T("原版安装器退出代码：{0}。请查看原版安装日志，安装尚未完成。", exitCode));
     }
