@@ -177,10 +177,10 @@ public sealed partial class MainForm
 
     // The 154 px left for the heading and view bar is subtracted from the sheet height.
     pages.Name = "MainPages"; pages.Dock = DockStyle.Fill; pages.Size = new Size(width, height - 154); pages.Font = new Font("Segoe UI", 9.5F);
-    TabPage files_tab = new TabPage { BackColor = Palette.Paper, Size = new Size(width, height - 154) };
-    TabPage browser_tab = new TabPage { BackColor = Palette.Paper };
-    TabPage log_tab = new TabPage { BackColor = Palette.Paper };
-    pages.TabPages.AddRange(new[] { files_tab, browser_tab, log_tab });
+    TabPage filesTab = new TabPage { BackColor = Palette.Paper, Size = new Size(width, height - 154) };
+    TabPage browserTab = new TabPage { BackColor = Palette.Paper };
+    TabPage logTab = new TabPage { BackColor = Palette.Paper };
+    pages.TabPages.AddRange(new[] { filesTab, browserTab, logTab });
     pages.SelectedIndexChanged += delegate { UpdateContextNavigation(); };
 
     Panel filesPanel = new Panel { Dock = DockStyle.Top, Width = width, Height = 57, BackColor = Palette.Paper };
@@ -208,7 +208,7 @@ public sealed partial class MainForm
     AddToolbar(actions, "继续所选", delegate { WithSelected(d => { if (d.Operation != null && d.Operation.CanResume) d.Operation.Resume(); }); });
     AddToolbar(actions, "重新扫描", delegate { ScanLocal(); RefreshDownloads(); });
     AddToolbar(actions, "导入已有分卷", delegate { ImportParts(null, EventArgs.Empty); });
-    files_tab.Controls.Add(files); files_tab.Controls.Add(actions); files_tab.Controls.Add(filesPanel);
+    filesTab.Controls.Add(files); filesTab.Controls.Add(actions); filesTab.Controls.Add(filesPanel);
 
     FlowLayoutPanel browserBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 45, BackColor = Palette.Paper, WrapContents = false, AutoScroll = true };
     AddToolbar(browserBar, "←", delegate { CoreWebView2 web = ActiveWeb(); if (web != null && web.CanGoBack) web.GoBack(); });
@@ -221,10 +221,10 @@ public sealed partial class MainForm
     AddToolbar(browserBar, "外部浏览器", delegate { CoreWebView2 web = ActiveWeb(); string url = web == null ? lastRequestedUrl : web.Source; if (IsHttp(url)) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); });
     address.Dock = DockStyle.Top; address.ReadOnly = true; address.BorderStyle = BorderStyle.None; address.BackColor = ColorTranslator.FromHtml("#e9eddd"); address.Font = new Font("Segoe UI", 9);
     browserTabs.Dock = DockStyle.Fill; browserTabs.SelectedIndexChanged += delegate { UpdateAddress(); };
-    browser_tab.Controls.Add(browserTabs); browser_tab.Controls.Add(address); browser_tab.Controls.Add(browserBar);
+    browserTab.Controls.Add(browserTabs); browserTab.Controls.Add(address); browserTab.Controls.Add(browserBar);
 
     log.Multiline = true; log.ReadOnly = true; log.ScrollBars = ScrollBars.Vertical; log.Dock = DockStyle.Fill; log.BorderStyle = BorderStyle.None; log.BackColor = Palette.Paper; log.Font = new Font("Consolas", 9);
-    log_tab.Padding = new Padding(8); log_tab.Controls.Add(log);
+    logTab.Padding = new Padding(8); logTab.Controls.Add(log);
     // The sheet's child controls are docked in reverse order of adding, so the heading ends up at
     // the top.
     sheet.Controls.Add(pages); sheet.Controls.Add(views); sheet.Controls.Add(heading); pages.SelectedIndex = 0;

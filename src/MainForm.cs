@@ -48,7 +48,7 @@ public sealed partial class MainForm : Form
   private readonly ComboBox languagePicker = new ComboBox();
   private readonly Dictionary<Control, string> textBindings = new Dictionary<Control, string>();
   private readonly Dictionary<Button, Font> preferredButtonFonts = new Dictionary<Button, Font>();
-  private readonly ToolTip translations = new ToolTip();
+  private readonly ToolTip toolTips = new ToolTip();
   private string[] columnKeys;
   private CoreWebView2Environment environment;
   private Task<CoreWebView2Environment> environmentTask;
@@ -107,8 +107,8 @@ public sealed partial class MainForm : Form
   {
     minimizeWindow.AccessibleName = I18n.T("最小化");
     closeWindow.AccessibleName = I18n.T("退出");
-    translations.SetToolTip(minimizeWindow, minimizeWindow.AccessibleName);
-    translations.SetToolTip(closeWindow, closeWindow.AccessibleName);
+    toolTips.SetToolTip(minimizeWindow, minimizeWindow.AccessibleName);
+    toolTips.SetToolTip(closeWindow, closeWindow.AccessibleName);
   }
   protected override CreateParams CreateParams
   {
@@ -261,7 +261,7 @@ public sealed partial class MainForm : Form
       if (!binding.Key.IsDisposed)
       {
         binding.Key.Text = I18n.T(binding.Value);
-        translations.SetToolTip(binding.Key, binding.Key.Text);
+        toolTips.SetToolTip(binding.Key, binding.Key.Text);
         Button button = binding.Key as Button;
         if (button != null && !button.AutoSize)
         {
@@ -288,8 +288,8 @@ public sealed partial class MainForm : Form
     // languages.
     downloadPath.RightToLeft = targetPath.RightToLeft = address.RightToLeft = RightToLeft.No;
     browserTabs.RightToLeft = files.RightToLeft = languagePicker.RightToLeft = RightToLeft.No;
-    translations.SetToolTip(downloadPath, downloadPath.Text);
-    translations.SetToolTip(targetPath, targetPath.Text);
+    toolTips.SetToolTip(downloadPath, downloadPath.Text);
+    toolTips.SetToolTip(targetPath, targetPath.Text);
     ResumeLayout(true);
     RefreshStageView();
     RefreshDownloads();
@@ -717,11 +717,11 @@ public sealed partial class MainForm : Form
       DataGridViewRow row = files.Rows[i - 1]; row.Cells[4].Value = PartLinks.HasSponsoredStep(i) ? I18n.T("MediaFire（广告）") : "MediaFire ↗"; row.Cells[4].ToolTipText = PartLinks.GetUrl(i);
       DownloadItem item; if (!downloads.TryGetValue(i, out item)) { row.Cells[1].Value = I18n.T("等待下载"); row.Cells[2].Value = "—"; row.Cells[3].Value = "—"; continue; }
       bool exists = File.Exists(item.Path);
-      long received_ = item.Operation == null ? (exists ? new FileInfo(item.Path).Length : 0) : item.Operation.BytesReceived;
+      long partReceived = item.Operation == null ? (exists ? new FileInfo(item.Path).Length : 0) : item.Operation.BytesReceived;
       // TotalBytesToReceive is unsigned and may be null. It is clamped into the long range, and 0
       // means unknown.
-      long total = item.Operation == null ? received_ : (long)Math.Min((ulong)long.MaxValue, item.Operation.TotalBytesToReceive ?? 0);
-      received += received_; size += Math.Max(0, total); if (total <= 0) known = false;
+      long total = item.Operation == null ? partReceived : (long)Math.Min((ulong)long.MaxValue, item.Operation.TotalBytesToReceive ?? 0);
+      received += partReceived; size += Math.Max(0, total); if (total <= 0) known = false;
       string status = I18n.T("等待下载");
       // The check order matters: a moved file overrides every other status, and verified beats
       // complete.
@@ -734,13 +734,13 @@ public sealed partial class MainForm : Form
         CoreWebView2DownloadOperation operation = item.Operation;
         if (operation.State == CoreWebView2DownloadState.Interrupted) status = operation.CanResume ? I18n.T("已暂停 / 可继续") : I18n.T("下载中断");
         else if (operation.State == CoreWebView2DownloadState.Completed) status = I18n.T("需重新检查");
-        else status = total <= 0 ? I18n.T("正在下载") : Math.Min(100, 100.0 * received_ / total).ToString("0.0") + "%";
+        else status = total <= 0 ? I18n.T("正在下载") : Math.Min(100, 100.0 * partReceived / total).ToString("0.0") + "%";
       }
       row.Cells[1].Value = status; row.Cells[1].ToolTipText = status; row.DefaultCellStyle.ForeColor = item.Complete || item.Verified ? Color.FromArgb(24,121,77) : ink;
-      row.Cells[2].Value = PackageRules.FormatBytes(received_) + " / " + (total > 0 ? PackageRules.FormatBytes(total) : I18n.T("大小未知"));
+      row.Cells[2].Value = PackageRules.FormatBytes(partReceived) + " / " + (total > 0 ? PackageRules.FormatBytes(total) : I18n.T("大小未知"));
       // Remaining time is capped at 86399 s so it still fits the hh:mm:ss format. For example, 10
       // GB left at 100 KB/s shows 23:59:59.
-      row.Cells[3].Value = item.Speed <= 0 || item.Complete ? "—" : PackageRules.FormatBytes((long)item.Speed) + "/s" + (total <= received_ ? "" : " · " + TimeSpan.FromSeconds(Math.Min(86399, (total - received_) / item.Speed)).ToString(@"hh\:mm\:ss"));
+      row.Cells[3].Value = item.Speed <= 0 || item.Complete ? "—" : PackageRules.FormatBytes((long)item.Speed) + "/s" + (total <= partReceived ? "" : " · " + TimeSpan.FromSeconds(Math.Min(86399, (total - partReceived) / item.Speed)).ToString(@"hh\:mm\:ss"));
     }
     counts.Text = I18n.T("{0} / 8 个分卷已就绪   ·   已接收 {1}", count, PackageRules.FormatBytes(received));
     summary.Text = busy ? lastPhase : I18n.T("Part 1、2 需完成广告；Part 3–8 直达 MediaFire。");
