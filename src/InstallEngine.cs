@@ -115,7 +115,7 @@ public sealed class InstallEngine {
         PackageRules.CheckTarget(target, downloads);
         // There must be exactly eight parts, sorted so that the part at index i carries number i +
         // 1. Duplicates, gaps or a wrong order are rejected.
-        if (parts.Length != 8 || parts.Where((p, i) => PackageRules.PartNumber(p) != i + 1).Any())
+        if (parts.Length != PackageRules.PartCount || parts.Where((p, i) => PackageRules.PartNumber(p) != i + 1).Any())
             throw new InvalidDataException(I18n.T("需要完整的 8 个 SPFL27 分卷。"));
         foreach (string part in parts) {
             cancellation.ThrowIfCancellationRequested();

@@ -201,7 +201,7 @@ public sealed partial class MainForm
     DataGridViewLinkColumn link = new DataGridViewLinkColumn { Name = "DownloadLink", HeaderText = "下载入口", FillWeight = 141, MinimumWidth = 125, SortMode = DataGridViewColumnSortMode.NotSortable };
     files.Columns.Add(link); link.TrackVisitedState = false; link.LinkBehavior = LinkBehavior.HoverUnderline; link.LinkColor = Palette.Deep; link.VisitedLinkColor = Palette.Deep; link.ActiveLinkColor = Color.FromArgb(94,122,52);
     // Eight fixed rows are created here. RefreshDownloads assumes that exactly these rows exist.
-    for (int i = 1; i <= 8; i++) files.Rows.Add(PackageRules.PartName(i), "等待下载", "—", "—", "MediaFire");
+    for (int i = 1; i <= PackageRules.PartCount; i++) files.Rows.Add(PackageRules.PartName(i), "等待下载", "—", "—", "MediaFire");
     files.CellContentClick += OnDataGridViewCellContentClick;
     FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, BackColor = Palette.Paper, WrapContents = false, Padding = new Padding(0,7,0,0) };
     AddToolbar(actions, "暂停所选", delegate { WithSelected(d => { if (d.Operation != null && d.Operation.State == CoreWebView2DownloadState.InProgress) d.Operation.Pause(); }); });

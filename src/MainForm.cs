@@ -703,15 +703,15 @@ public sealed partial class MainForm : Form
   {
     // Each of parts 1 to 8 needs an entry that is either a completed download or an imported file,
     // and the file must still exist on disk.
-    return Enumerable.Range(1, 8).All(i => downloads.ContainsKey(i) && (downloads[i].Complete || downloads[i].Local) && File.Exists(downloads[i].Path));
+    return Enumerable.Range(1, PackageRules.PartCount).All(i => downloads.ContainsKey(i) && (downloads[i].Complete || downloads[i].Local) && File.Exists(downloads[i].Path));
   }
   private void RefreshDownloads()
   {
     if (closing) return;
     // The overall percentage is byte-based only when all eight sizes are known. Any unknown size
     // falls back to counting ready parts.
-    int count = 0; long received = 0, size = 0; bool known = downloads.Count == 8;
-    for (int i = 1; i <= 8; i++)
+    int count = 0; long received = 0, size = 0; bool known = downloads.Count == PackageRules.PartCount;
+    for (int i = 1; i <= PackageRules.PartCount; i++)
     {
       // Grid rows 0 to 7 map to parts 1 to 8. Column 4 always holds the link.
       DataGridViewRow row = files.Rows[i - 1]; row.Cells[4].Value = PartLinks.HasSponsoredStep(i) ? I18n.T("MediaFire（广告）") : "MediaFire ↗"; row.Cells[4].ToolTipText = PartLinks.GetUrl(i);
@@ -745,7 +745,7 @@ public sealed partial class MainForm : Form
     counts.Text = I18n.T("{0} / 8 个分卷已就绪   ·   已接收 {1}", count, PackageRules.FormatBytes(received));
     summary.Text = busy ? lastPhase : I18n.T("Part 1、2 需完成广告；Part 3–8 直达 MediaFire。");
     if (!busy && !installed && stageProgress.Stage == InstallStage.Download)
-      SetStage(InstallStage.Download, known && size > 0 ? (int)Math.Min(100, received * 100d / size) : (count == 8 ? 100 : (int?)null));
+      SetStage(InstallStage.Download, known && size > 0 ? (int)Math.Min(100, received * 100d / size) : (count == PackageRules.PartCount ? 100 : (int?)null));
     install.Enabled = !busy && AllReady();
     bool browserHasWork = downloads.Values.Any(d => d.Operation != null && d.Operation.State == CoreWebView2DownloadState.InProgress);
     // Path buttons are locked while processing or while any browser download runs, so the folder
@@ -776,7 +776,7 @@ public sealed partial class MainForm : Form
     {
       SetStage(InstallStage.Verify, null);
       string target = targetPath.Text, downloadDir = downloadPath.Text;
-      string[] parts = Enumerable.Range(1, 8).Select(PartPath).ToArray();
+      string[] parts = Enumerable.Range(1, PackageRules.PartCount).Select(PartPath).ToArray();
       string setup = await engine.Prepare(parts, downloadDir, target, SetPhase, cancellation.Token, SetStage);
       // Prepare returning without an exception means every part passed verification.
       foreach (DownloadItem item in downloads.Values) item.Verified = true;
