@@ -60,8 +60,6 @@ public sealed class InstallEngine {
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         };
-        Action killAction = null;
-        Action waitAction = null;
         using (Process process = new Process { StartInfo = startInfo }) {
             process.Start();
             // Closing standard input right away means a child that reads input sees end of stream
@@ -69,17 +67,17 @@ public sealed class InstallEngine {
             process.StandardInput.Close();
             // Cancelling kills the child process. Kill throws InvalidOperationException if the
             // process has already exited or gone, so that case is ignored.
-            using (cancellation.Register(killAction ?? (killAction = delegate {
+            using (cancellation.Register(delegate {
                 try { if (!process.HasExited) process.Kill(); }
                 catch (InvalidOperationException) { }
-            }))) {
+            })) {
                 // Both pipes are drained concurrently before waiting for exit. If either pipe's
                 // buffer filled while unread, the child would block and WaitForExit would never
                 // return.
                 Task<string> output = progress == null ? process.StandardOutput.ReadToEndAsync()
                     : ReadProgressOutput(process.StandardOutput, progress);
                 Task<string> error = process.StandardError.ReadToEndAsync();
-                await Task.Run(waitAction ?? (waitAction = delegate { process.WaitForExit(); }));
+                await Task.Run(delegate { process.WaitForExit(); });
                 string outputText = await output;
                 string errorText = await error;
                 // A killed process still returns an exit code. Throwing here makes cancellation
@@ -220,7 +218,7 @@ public sealed class InstallEngine {
                 // ASCII decoding turns every non-ASCII byte into a single character. String
                 // positions therefore stay aligned with byte positions.
                 string text = carry + Encoding.ASCII.GetString(buffer, 0, count);
-                if (text.Contains("Inno Setup Setup Data") || text.Contains("Inno Setup Setup Data (")) return true;
+                if (text.Contains("Inno Setup Setup Data")) return true;
                 // The last 64 characters are carried into the next read, so a marker split across
                 // two 64 KiB reads is still found.
                 carry = text.Substring(Math.Max(0, text.Length - 64));
@@ -238,12 +236,11 @@ public sealed class InstallEngine {
     public static async Task<int> LaunchInstaller(string path, string arguments) {
         ProcessStartInfo startInfo = new ProcessStartInfo(path, arguments) {
             UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path) };
-        Action waitAction = null;
         using (Process process = Process.Start(startInfo)) {
             // Process.Start can return null when no new process is started, for example when an
             // existing process is reused.
             if (process == null) throw new IOException(I18n.T("无法启动原版安装程序。"));
-            await Task.Run(waitAction ?? (waitAction = delegate { process.WaitForExit(); }));
+            await Task.Run(delegate { process.WaitForExit(); });
             return process.ExitCode;
         }
     }
