@@ -1,4 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace FL27Installer
@@ -8,45 +14,45 @@ namespace FL27Installer
         public string Code { get; set; }
         public string Name { get; set; }
         public bool RightToLeft { get; set; }
-        internal System.Collections.Generic.Dictionary<string, string> Messages;
+        internal Dictionary<string, string> Messages;
         public override string ToString() { return Name; }
     }
 
     public static class I18n
     {
-        static readonly System.Collections.Generic.List<LanguageInfo> languages = new System.Collections.Generic.List<LanguageInfo>();
+        static readonly List<LanguageInfo> languages = new List<LanguageInfo>();
         static LanguageInfo current;
 
         public static LanguageInfo Current { get { EnsureLoaded(); return current; } }
-        public static System.Collections.Generic.IList<LanguageInfo> Languages { get { EnsureLoaded(); return languages.AsReadOnly(); } }
+        public static IList<LanguageInfo> Languages { get { EnsureLoaded(); return languages.AsReadOnly(); } }
 
         public static void Initialize(string directory)
         {
             languages.Clear();
-            if (!System.IO.Directory.Exists(directory)) throw new System.IO.DirectoryNotFoundException("The languages folder is missing. Extract the complete installer package.");
+            if (!Directory.Exists(directory)) throw new DirectoryNotFoundException("The languages folder is missing. Extract the complete installer package.");
             // Files are sorted by path, so list order, and with it the first match found in
             // SourceOf, does not depend on file-system enumeration order.
-            foreach (string file in System.Linq.Enumerable.OrderBy(System.IO.Directory.GetFiles(directory, "*.json"), p => p))
+            foreach (string file in Directory.GetFiles(directory, "*.json").OrderBy(p => p))
             {
-                var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(System.Collections.Generic.Dictionary<string, string>), new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-                System.Collections.Generic.Dictionary<string, string> values;
-                using (var stream = System.IO.File.OpenRead(file)) values = (System.Collections.Generic.Dictionary<string, string>)serializer.ReadObject(stream);
+                var serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
+                Dictionary<string, string> values;
+                using (var stream = File.OpenRead(file)) values = (Dictionary<string, string>)serializer.ReadObject(stream);
                 // The file name becomes the language code and later the culture name passed to
                 // string.Format in T.
-                string code = System.IO.Path.GetFileNameWithoutExtension(file);
-                if (!values.ContainsKey("_language")) throw new System.IO.InvalidDataException("Missing language name: " + code);
+                string code = Path.GetFileNameWithoutExtension(file);
+                if (!values.ContainsKey("_language")) throw new InvalidDataException("Missing language name: " + code);
                 languages.Add(new LanguageInfo { Code = code, Name = values["_language"], RightToLeft = code == "ar", Messages = values });
             }
-            var english = System.Linq.Enumerable.FirstOrDefault(languages, l => l.Code == "en");
-            if (english == null) throw new System.IO.InvalidDataException("The English language fallback is missing.");
+            var english = languages.FirstOrDefault(l => l.Code == "en");
+            if (english == null) throw new InvalidDataException("The English language fallback is missing.");
             // Every catalog, English included, must contain each English key that does not start
             // with "_", with non-blank text and the same placeholders. A failure anywhere aborts
             // the whole load.
-            foreach (var lang in languages) foreach (var pair in System.Linq.Enumerable.Where(english.Messages, p => !p.Key.StartsWith("_")))
+            foreach (var lang in languages) foreach (var pair in english.Messages.Where(p => !p.Key.StartsWith("_")))
             {
                 string value;
-                if (!lang.Messages.TryGetValue(pair.Key, out value) || string.IsNullOrWhiteSpace(value)) throw new System.IO.InvalidDataException("Incomplete language catalog: " + lang.Code + " / " + pair.Key);
-                if (Placeholders(pair.Value) != Placeholders(value)) throw new System.IO.InvalidDataException("Invalid translation placeholders: " + lang.Code + " / " + pair.Key);
+                if (!lang.Messages.TryGetValue(pair.Key, out value) || string.IsNullOrWhiteSpace(value)) throw new InvalidDataException("Incomplete language catalog: " + lang.Code + " / " + pair.Key);
+                if (Placeholders(pair.Value) != Placeholders(value)) throw new InvalidDataException("Invalid translation placeholders: " + lang.Code + " / " + pair.Key);
             }
             // Each successful load resets the selection to English.
             current = english;
@@ -57,12 +63,12 @@ namespace FL27Installer
             // Placeholders are compared as a sorted list, so translations may reorder them but not
             // drop or repeat them. For example, "{1} of {0}" gives "{0},{1}", the same as "{0} of
             // {1}".
-            return string.Join(",", System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Text.RegularExpressions.Match>(System.Text.RegularExpressions.Regex.Matches(text, @"\{\d+\}")), m => m.Value), s => s));
+            return string.Join(",", Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).OrderBy(s => s));
         }
 
         static void EnsureLoaded()
         {
-            if (languages.Count == 0) Initialize(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "languages"));
+            if (languages.Count == 0) Initialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "languages"));
         }
 
         public static string DetectLanguage(string cultureName)
@@ -75,15 +81,15 @@ namespace FL27Installer
             // "fr-CA" becomes "fr". An empty or null culture name falls through to English unless
             // a catalog with that prefix exists.
             string prefix = culture.Split('-')[0];
-            return System.Linq.Enumerable.Any(Languages, l => l.Code == prefix) ? prefix : "en";
+            return Languages.Any(l => l.Code == prefix) ? prefix : "en";
         }
 
         public static void Select(string code)
         {
             EnsureLoaded();
             // Codes match case-insensitively here, and an unknown code selects English.
-            var found = System.Linq.Enumerable.FirstOrDefault(languages, l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase));
-            current = found ?? System.Linq.Enumerable.First(languages, l => l.Code == "en");
+            var found = languages.FirstOrDefault(l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase));
+            current = found ?? languages.First(l => l.Code == "en");
         }
 
         public static bool Contains(string key) { return Current.Messages.ContainsKey(key); }
@@ -102,12 +108,12 @@ namespace FL27Installer
             string result;
             if (!Current.Messages.TryGetValue(key, out result))
             {
-                var fallback = System.Linq.Enumerable.First(languages, l => l.Code == "en");
+                var fallback = languages.First(l => l.Code == "en");
                 // A key missing from both catalogs is shown as the key itself.
                 if (!fallback.Messages.TryGetValue(key, out result)) result = key;
             }
             // Without arguments the text is returned as is, so literal braces are never parsed.
-            return arguments.Length == 0 ? result : string.Format(System.Globalization.CultureInfo.GetCultureInfo(Current.Code), result, arguments);
+            return arguments.Length == 0 ? result : string.Format(CultureInfo.GetCultureInfo(Current.Code), result, arguments);
         }
     }
 
